@@ -37,8 +37,9 @@ namespace TN33Uninstaller.Tests
         string ClassKey(string guid) =>
             Path.Combine(root, "reg", "LocalMachine", "system", "controlset001", "control", "class", guid);
 
-        // Mono のファイル版レジストリ: キーごとのフォルダ、値は values.xml
-        void Entry(string guid, string name, string id, string provider, string desc, string infPath)
+        // Mono のファイル版レジストリ: キーごとのフォルダ、値は values.xml。
+        // InfPath の OEM inf (内容 oemContent) とその PNF を windir\inf に置く
+        void Entry(string guid, string name, string id, string provider, string desc, string infPath, string oemContent)
         {
             string dir = Path.Combine(ClassKey(guid), name);
             Directory.CreateDirectory(dir);
@@ -46,13 +47,8 @@ namespace TN33Uninstaller.Tests
             foreach (var v in new[] { ("MatchingDeviceId", id), ("ProviderName", provider), ("DriverDesc", desc), ("InfPath", infPath) })
                 xml += "<value name=\"" + v.Item1 + "\" type=\"string\">" + SecurityElement.Escape(v.Item2) + "</value>\n";
             File.WriteAllText(Path.Combine(dir, "values.xml"), xml + "</values>\n");
-        }
-
-        // OEM の inf と PNF を windir\inf に置く
-        void Oem(string infName, string content)
-        {
-            File.WriteAllText(Path.Combine(Inf, infName), content);
-            File.WriteAllText(Path.Combine(Inf, Path.GetFileNameWithoutExtension(infName) + ".PNF"), "pnf");
+            File.WriteAllText(Path.Combine(Inf, infPath), oemContent);
+            File.WriteAllText(Path.Combine(Inf, Path.GetFileNameWithoutExtension(infPath) + ".PNF"), "pnf");
         }
 
         string Copy(string installer) => File.ReadAllText(Path.Combine(Pkg, "x86", installer));
@@ -83,12 +79,9 @@ namespace TN33Uninstaller.Tests
         [Fact]
         public void MainDeletesTheMatchingOemFilesOfBothDrivers()
         {
-            Entry(FelicaClass, "0000", FelicaId, Provider, FelicaDesc, "oem3.inf");
-            Oem("oem3.inf", Copy("TN33_Pcsc.inf"));
-            Entry(NetTvClass, "0000", NetTvId, Provider, NetTvDesc, "oem7.inf");
-            Oem("oem7.inf", Copy("TN33_MultiFn.inf"));
-            Entry(NetTvClass, "0001", "usb\\vid_1234&pid_0001", "Other Co.", "Other", "oem9.inf");
-            Oem("oem9.inf", Copy("TN33_MultiFn.inf"));
+            Entry(FelicaClass, "0000", FelicaId, Provider, FelicaDesc, "oem3.inf", Copy("TN33_Pcsc.inf"));
+            Entry(NetTvClass, "0000", NetTvId, Provider, NetTvDesc, "oem7.inf", Copy("TN33_MultiFn.inf"));
+            Entry(NetTvClass, "0001", "usb\\vid_1234&pid_0001", "Other Co.", "Other", "oem9.inf", Copy("TN33_MultiFn.inf"));
 
             string output = RunUninstaller();
 
@@ -103,18 +96,12 @@ namespace TN33Uninstaller.Tests
         public void EntriesThatDoNotMatchEveryRuleKeepTheirFiles()
         {
             string same = Copy("TN33_Pcsc.inf");
-            Entry(FelicaClass, "0000", NetTvId, Provider, FelicaDesc, "oem10.inf");
-            Oem("oem10.inf", same);
-            Entry(FelicaClass, "0001", FelicaId, "Other Co.", FelicaDesc, "oem11.inf");
-            Oem("oem11.inf", same);
-            Entry(FelicaClass, "0002", FelicaId, Provider, NetTvDesc, "oem12.inf");
-            Oem("oem12.inf", same);
-            Entry(FelicaClass, "0003", FelicaId, Provider, FelicaDesc, "oem13.txt");
-            Oem("oem13.txt", same);
-            Entry(FelicaClass, "0004", FelicaId, Provider, FelicaDesc, "oem14.inf");
-            Oem("oem14.inf", same.Replace("Pcsc", "Pcsd"));
-            Entry(FelicaClass, "0005", FelicaId, Provider, FelicaDesc, "oem15.INF");
-            Oem("oem15.INF", same);
+            Entry(FelicaClass, "0000", NetTvId, Provider, FelicaDesc, "oem10.inf", same);
+            Entry(FelicaClass, "0001", FelicaId, "Other Co.", FelicaDesc, "oem11.inf", same);
+            Entry(FelicaClass, "0002", FelicaId, Provider, NetTvDesc, "oem12.inf", same);
+            Entry(FelicaClass, "0003", FelicaId, Provider, FelicaDesc, "oem13.txt", same);
+            Entry(FelicaClass, "0004", FelicaId, Provider, FelicaDesc, "oem14.inf", same.Replace("Pcsc", "Pcsd"));
+            Entry(FelicaClass, "0005", FelicaId, Provider, FelicaDesc, "oem15.INF", same);
 
             string output = RunUninstaller();
 
