@@ -82,6 +82,8 @@ namespace TN33Uninstaller.Tests
             Entry(FelicaClass, "0000", FelicaId, Provider, FelicaDesc, "oem3.inf", Copy("TN33_Pcsc.inf"));
             Entry(NetTvClass, "0000", NetTvId, Provider, NetTvDesc, "oem7.inf", Copy("TN33_MultiFn.inf"));
             Entry(NetTvClass, "0001", "usb\\vid_1234&pid_0001", "Other Co.", "Other", "oem9.inf", Copy("TN33_MultiFn.inf"));
+            // Windows のクラスキーには開けない Properties キーがある(Mono では大文字の名前のキーは開けず null になる)
+            Directory.CreateDirectory(Path.Combine(ClassKey(FelicaClass), "Properties"));
 
             string output = RunUninstaller();
 

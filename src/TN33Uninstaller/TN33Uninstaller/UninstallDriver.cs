@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using System;
 using System.Runtime.InteropServices;
+using System.Security;
 using System.Security.AccessControl;
 using System.Security.Principal;
 
@@ -44,7 +45,20 @@ namespace TN33Uninstaller
             {
                 retCode = 0;
                 // HKLM配下を1つずつ開く
-                RegistryKey childKey = rootKey.OpenSubKey(childKeys[count], true);
+                // 読むだけなので読み取り専用で開き、開けないキー(Propertiesなど)は対象外
+                RegistryKey childKey;
+                try
+                {
+                    childKey = rootKey.OpenSubKey(childKeys[count], false);
+                }
+                catch (SecurityException)
+                {
+                    continue;
+                }
+                if (childKey == null)
+                {
+                    continue;
+                }
 
                 string matchingDeviceID_key = "MatchingDeviceId";
                 string matchingDeviceID = (string)childKey.GetValue(matchingDeviceID_key, "不明");
