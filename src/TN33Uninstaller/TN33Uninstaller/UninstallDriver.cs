@@ -60,17 +60,13 @@ namespace TN33Uninstaller
                     continue;
                 }
 
-                string matchingDeviceID_key = "MatchingDeviceId";
-                string matchingDeviceID = (string)childKey.GetValue(matchingDeviceID_key, "不明");
+                string matchingDeviceID = (string)childKey.GetValue("MatchingDeviceId", "不明");
 
-                string providerName_key = "ProviderName";
-                string providerName = (string)childKey.GetValue(providerName_key, "不明");
+                string providerName = (string)childKey.GetValue("ProviderName", "不明");
 
-                string driverDesc_key = "DriverDesc";
-                string driverDesc = (string)childKey.GetValue(driverDesc_key, "不明");
+                string driverDesc = (string)childKey.GetValue("DriverDesc", "不明");
 
-                string infPath_key = "InfPath";
-                string infPath = (string)childKey.GetValue(infPath_key, "不明");
+                string infPath = (string)childKey.GetValue("InfPath", "不明");
 
                 // 引数で渡したデバイスIDと一致しているか
                 if (matchingDeviceID != MatchingDeviceId)
